@@ -157,7 +157,7 @@ public sealed class SolrabexArms : BaseUnityPlugin
     {
         // z runs from the wrist to the midpoint of the index and little knuckles, and x runs
         // across the knuckles. A squared length under 1e-16 means a length under 1e-8.
-        var z = ((index + little) * .5f - wrist), x = little - index;
+        Vector3 z = ((index + little) * .5f - wrist), x = little - index;
         if (z.sqrMagnitude < 1e-16f || x.sqrMagnitude < 1e-16f) throw new InvalidOperationException("Degenerate palm frame");
         z /= z.magnitude; x /= x.magnitude; var y = Vector3.Cross(z, x);
         // y collapses when the forward and across axes are parallel, which leaves LookRotation

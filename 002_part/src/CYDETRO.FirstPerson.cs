@@ -51,7 +51,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         var materials = sourceMeshes.SelectMany(r => r.sharedMaterials).Where(m => m).Distinct().ToArray();
         foreach (var m in materials)
         {
-            string key = MaterialKey(m.name);
+            string key = TetoBody.Key(m.name);
             // The first column must equal the key. Image rows need two columns and colour rows
             // need five.
             var row = rows.Select(x=>x.Split('\t')).FirstOrDefault(x=>x[0]==key);
@@ -92,7 +92,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
     Material ResolveMaterial(Material original, Material stock)
     {
         if (!original) return original;
-        string key = MaterialKey(original.name);
+        string key = TetoBody.Key(original.name);
         if (!armTextures.TryGetValue(key, out var texture))
         {
             if (missingMaterials.Add(original.name)) Logger.LogWarning("TETO MATERIAL FALLBACK " + original.name);

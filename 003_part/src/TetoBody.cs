@@ -138,7 +138,7 @@ public sealed class TetoBody : BaseUnityPlugin
     /// Keeps lower-case letters and digits only, e.g. "Body_Skin 01" becomes "bodyskin01". Palette
     /// names that collide after this throw on Add, which disables the mod.
     /// </summary>
-    private static string Key(string name)
+    internal static string Key(string name)
     {
         return new string(name.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
     }
