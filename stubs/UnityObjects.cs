@@ -101,7 +101,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().ToArray();
     }
 
     /// <summary>Finds live objects, inactive ones and loaded assets included.</summary>
@@ -128,6 +127,8 @@ namespace UnityEngine
         public Scene scene => transform.root.gameObject.ownScene;
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
+        /// <summary>An active scene object by name.</summary>
+        public static GameObject Find(string name) => Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy && g.scene.IsValid());
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
