@@ -140,6 +140,7 @@ namespace UnityEngine
             return component;
         }
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
 
