@@ -148,7 +148,8 @@ public static class Level
     public static GameObject Spawn()
     {
         var player = Player();
-        V1(new GameObject("V1Mannequin").transform, new Vector3(2, 0, 3));
+        // The mannequin stands leaning back, as the game poses it.
+        V1(new GameObject("V1Mannequin").transform, new Vector3(2, 0, 3)).Find("spine/spine.001").localRotation = Quaternion.AngleAxis(-20, Vector3.right);
         V1(new GameObject("V1 Corpse").transform, new Vector3(-2, 0, 3));
         var intro = new GameObject("V2 - Arena").transform;
         V2(intro, new Vector3(0, 0, 10)).transform.parent.gameObject.SetActive(false);

@@ -13,9 +13,9 @@ public class TetoFirstPersonTests
         var player = Level.Player().transform;
         world.Frames();
         var held = World.Find<SkinnedMeshRenderer>(player, Held);
-        var right = Assert.Single(held.GetComponentsInChildren<SkinnedMeshRenderer>().Where(r => r != held));
+        var right = Assert.Single(held.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r != held);
         var blue = World.Find<SkinnedMeshRenderer>(player, Feedbacker);
-        var left = Assert.Single(blue.GetComponentsInChildren<SkinnedMeshRenderer>().Where(r => r != blue));
+        var left = Assert.Single(blue.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r != blue);
         Assert.Equal("Teto Right hand", right.name);
         Assert.Equal("Teto Left hand", left.name);
         Assert.Contains("TETO FIT Player/Main Camera/Revolver/RightArm", world.Log);
