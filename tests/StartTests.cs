@@ -24,6 +24,7 @@ public class StartTests
     [InlineData("whiplash.mesh", "empty", "SOLRABEX First Person Arms", "Empty arm")]
     [InlineData("tetoarms", "missing", "CYDETRO First Person", "Cannot load tetoarms bundle")]
     [InlineData("v2-4-4.mesh", "trailing", "SOLRABEX V2 Encounters", "InvalidDataException")]
+    [InlineData("v2-1-4.mesh", "triangle", "SOLRABEX V2 Encounters", "Invalid triangle index")]
     public void BadFileDisablesItsPlugin(string file, string fault, string plugin, string error)
     {
         using var world = new World(folder =>
@@ -31,6 +32,8 @@ public class StartTests
             var path = Path.Combine(folder, file);
             if (fault == "missing") File.Delete(path);
             else if (fault == "empty") File.WriteAllBytes(path, Encoding.ASCII.GetBytes("G4A1").Concat(new byte[12]).ToArray());
+            // The file's last four bytes are its last triangle index.
+            else if (fault == "triangle") World.Patch(path, bytes => bytes.Take(bytes.Length - 4).Concat(System.BitConverter.GetBytes(99)).ToArray());
             else World.Patch(path, bytes => bytes.Append((byte)0).ToArray());
         });
         Assert.StartsWith($"[Error:{plugin}] ", world.Log.Split('\n').Single(l => l.StartsWith("[Error") && l.Contains(error)));
