@@ -16,19 +16,17 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; }
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public sealed class PluginInfo
@@ -36,7 +34,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; set; }
         /// <summary>The plug-in assembly's path; its folder is where the plug-in finds its files.</summary>
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -53,7 +50,6 @@ namespace BepInEx
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
                 info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
-            info.Instance = this;
             Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
@@ -101,7 +97,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> values = new Dictionary<(string, string), string>();
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))
@@ -112,7 +107,6 @@ namespace BepInEx.Configuration
                     values[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
             }
         }
-        public string ConfigFilePath { get; }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null) =>
             new ConfigEntry<T>(values.TryGetValue((section, key), out var text)
                 ? (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text) : defaultValue);

@@ -63,7 +63,6 @@ namespace UnityEngine
         public int vertexCount => positions.Length;
         public Vector3[] vertices { get => (Vector3[])positions.Clone(); set => positions = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])normalList.Clone(); set => normalList = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = (Vector2[])value.Clone(); }
         public Color32[] colors32 { get => (Color32[])colorList.Clone(); set => colorList = (Color32[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = (Matrix4x4[])value.Clone(); }
@@ -74,7 +73,7 @@ namespace UnityEngine
         }
         public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
         public void SetNormals(List<Vector3> list) => normals = list.ToArray();
-        public void SetUVs(int channel, List<Vector2> list) { if (channel == 0) uv = list.ToArray(); }
+        public void SetUVs(int channel, List<Vector2> list) { if (channel == 0) uv0 = list.ToArray(); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
@@ -152,7 +151,6 @@ namespace UnityEngine
         private T Get<T>(string key, T fallback) => values.TryGetValue(key, out var v) && v is T t ? t : fallback;
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetInt(string property, int value) => values[property] = (float)value;
-        public float GetFloat(string property) => Get(property, 0f);
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => Get(property, property == "_Color" ? Color.white : new Color(0, 0, 0, 0));
         public void SetTexture(string property, Texture value) => values[property] = value;
@@ -186,7 +184,6 @@ namespace UnityEngine
     {
         private static Texture2D black;
         private Color[] pixels;
-        public bool isReadable { get; private set; } = true;
         public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) => Resize(width, height);
         private void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public static Texture2D blackTexture
@@ -201,10 +198,11 @@ namespace UnityEngine
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        /// <summary>Nothing to upload without a GPU.</summary>
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         /// <summary>Takes the size from a PNG or JPEG header; the pixels are not decoded. Other data is refused.</summary>
-        internal bool Load(byte[] data, bool markNonReadable)
+        internal bool Load(byte[] data)
         {
             int Big(int at, int count) { int v = 0; for (int i = 0; i < count; i++) v = v << 8 | data[at + i]; return v; }
             byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
@@ -217,14 +215,13 @@ namespace UnityEngine
                 Resize(Big(at + 7, 2), Big(at + 5, 2));
             }
             else return false;
-            if (markNonReadable) isReadable = false;
             return width > 0 && height > 0;
         }
     }
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D texture, byte[] data, bool markNonReadable = false) => texture.Load(data, markNonReadable);
+        public static bool LoadImage(this Texture2D texture, byte[] data, bool markNonReadable = false) => texture.Load(data);
     }
 
     public struct AnimatorStateInfo

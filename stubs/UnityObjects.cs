@@ -298,24 +298,19 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float timeScale { get; set; } = 1;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>The host's side of the engine: one call runs one frame of the player loop.</summary>
     public static class PlayerLoop
     {
-        /// <summary>Advances Time, advances animators, calls LateUpdate on enabled scripts in DefaultExecutionOrder order,
+        /// <summary>Advances Time (unscaled, as the game runs at time scale 1), advances animators, calls LateUpdate on enabled scripts in DefaultExecutionOrder order,
         /// renders every enabled camera (Camera.onPreCull, then Camera.onPostRender), then carries out Destroy.</summary>
         public static void Frame(float unscaledDelta = 1 / 60f)
         {
-            Time.frameCount++;
             Time.unscaledTime += unscaledDelta;
-            Time.deltaTime = unscaledDelta * Time.timeScale;
-            Time.time += Time.deltaTime;
+            Time.deltaTime = unscaledDelta;
             foreach (var animator in Running<Animator>()) animator.Advance(Time.deltaTime);
             foreach (var script in Running<MonoBehaviour>().OrderBy(s => s.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0))
                 if (script && script.isActiveAndEnabled) script.Message("LateUpdate");
@@ -329,7 +324,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
