@@ -50,17 +50,18 @@ public static class Level
         return renderer;
     }
 
-    private static IEnumerable<(string, string, Vector3)> Hand(string prefix, params string[] fingers)
+    /// <summary>An arm: its upper arm, forearm and hand as "upper|lower|hand", and each finger's joints, space-separated.</summary>
+    private static IEnumerable<(string, string, Vector3)> Hand(string arm, params string[] fingers)
     {
-        var hand = new List<(string, string, Vector3)> { (prefix + "upperarm", null, Vector3.zero), (prefix + "lowerarm", prefix + "upperarm", new Vector3(0, 0, 0.3f)),
-            (prefix + "hand", prefix + "lowerarm", new Vector3(0, 0, 0.25f)) };
+        var a = arm.Split('|');
+        var joints = new List<(string, string, Vector3)> { (a[0], null, Vector3.zero), (a[1], a[0], new Vector3(0, 0, 0.3f)), (a[2], a[1], new Vector3(0, 0, 0.25f)) };
         for (int f = 0; f < fingers.Length; f++)
         {
             var names = fingers[f].Split(' ');
             for (int j = 0; j < names.Length; j++)
-                hand.Add((names[j], j == 0 ? prefix + "hand" : names[j - 1], j == 0 ? new Vector3(0.03f - 0.02f * f, 0, 0.09f - 0.005f * f) : new Vector3(0, 0, 0.03f)));
+                joints.Add((names[j], j == 0 ? a[2] : names[j - 1], j == 0 ? new Vector3(0.03f - 0.02f * f, 0, 0.09f - 0.005f * f) : new Vector3(0, 0, 0.03f)));
         }
-        return hand;
+        return joints;
     }
 
     /// <summary>The player: camera, first-person arms (Knuckleblaster, Feedbacker, Whiplash with its hook, the held
@@ -74,21 +75,17 @@ public static class Level
         var fists = punch.gameObject.AddComponent<FistControl>();
         var red = Node("Arm Red", punch);
         red.gameObject.AddComponent<Punch>().type = FistType.Heavy;
-        Rig(red, "arm_lp", Stock("Knuckleblaster"), Hand("", "index.1 index.2", "thumb.1 thumb.2", "pinkie.1 pinkie.2")
+        Rig(red, "arm_lp", Stock("Knuckleblaster"), Hand("upperarm|lowerarm|hand", "index.1 index.2", "thumb.1 thumb.2", "pinkie.1 pinkie.2")
             .Append(("barrel.1", "lowerarm", new Vector3(0, 0.05f, 0.1f))).Append(("barrel.2", "barrel.1", new Vector3(0, 0, 0.05f))));
         var blue = Node("Arm Blue", punch);
         blue.gameObject.AddComponent<Punch>().type = FistType.Standard;
         fists.currentArmObject = blue.gameObject;
-        Rig(blue, "Feedbacker", Stock("Feedbacker"), Hand("", "Index_01 Index_02", "Middle_01", "Pinky_01").Select(j =>
-            (j.Item1 switch { "upperarm" => "UpperArm", "lowerarm" => "Forearm", "hand" => "Hand", _ => j.Item1 },
-             j.Item2 switch { "upperarm" => "UpperArm", "lowerarm" => "Forearm", "hand" => "Hand", _ => j.Item2 }, j.Item3)));
+        Rig(blue, "Feedbacker", Stock("Feedbacker"), Hand("UpperArm|Forearm|Hand", "Index_01 Index_02", "Middle_01", "Pinky_01"));
         var hookArm = Node("Hook Arm", punch);
-        var hook = hookArm.gameObject.AddComponent<HookArm>();
-        hook.equipped = true;
+        hookArm.gameObject.AddComponent<HookArm>().equipped = true;
         Whiplash(Node("GreenArmFinal", hookArm), Stock("Whiplash hook"));
-        Rig(Node("Revolver", camera), "RightArm", Stock("Revolver arm"), Hand("", "Finger_Index_Base Finger_Index_Bridge", "Finger_Middle_Base", "Finger_Little_Base")
-            .Select(j => (j.Item1 switch { "upperarm" => "Upper Arm", "lowerarm" => "Forearm", "hand" => "Hand", _ => j.Item1 },
-                j.Item2 switch { "upperarm" => "Upper Arm", "lowerarm" => "Forearm", "hand" => "Hand", _ => j.Item2 }, j.Item3)));
+        Rig(Node("Revolver", camera), "RightArm", Stock("Revolver arm"), Hand("Upper Arm|Forearm|Hand", "Finger_Index_Base Finger_Index_Bridge",
+            "Finger_Middle_Base", "Finger_Little_Base"));
         var body = V1(player.transform, Vector3.zero);
         body.gameObject.AddComponent<Animator>().Play("Idle");
         var animations = body.gameObject.AddComponent<PlayerAnimations>();
@@ -103,7 +100,7 @@ public static class Level
     /// <summary>A Whiplash arm ("Arm", with the game's bone names as they are) and its "Hook" under GreenArmFinal.</summary>
     public static void Whiplash(Transform greenArmFinal, Material hookMaterial)
     {
-        Rig(greenArmFinal, "Arm", Stock("Whiplash"), Hand("", "index.1 index.2 index.003", "middle.001 middle-002 middle-003",
+        Rig(greenArmFinal, "Arm", Stock("Whiplash"), Hand("upperarm|lowerarm|hand", "index.1 index.2 index.003", "middle.001 middle-002 middle-003",
             "ring,001 ring.002 ring.003", "pinkie.001 pinkie.002 pinkie.003", "thumb.1 thumb.2"));
         Rig(greenArmFinal, "Hook", hookMaterial, new[] { ("hook", (string)null, Vector3.zero), ("hook.001", "hook", new Vector3(0, 0, 0.1f)),
             ("hook.002", "hook.001", new Vector3(0, 0.02f, 0.1f)) });
