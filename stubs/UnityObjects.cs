@@ -14,7 +14,7 @@ namespace UnityEngine
         private static int nextId;
         internal static readonly List<Object> Live = new List<Object>();
         private static readonly List<Object> pending = new List<Object>();
-        private readonly int id = ++nextId;
+        private int id = ++nextId;
         internal bool destroyed;
         private string objectName = "";
 
@@ -93,14 +93,13 @@ namespace UnityEngine
         internal virtual Object Clone()
         {
             var copy = (Object)MemberwiseClone();
-            typeof(Object).GetField(nameof(id), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++nextId);
+            copy.id = ++nextId;
             for (var type = GetType(); type != typeof(Object); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (field.GetValue(copy) is Array array) field.SetValue(copy, array.Clone());
             Live.Add(copy);
             return copy;
         }
-
     }
 
     /// <summary>Finds live objects, inactive ones and loaded assets included.</summary>
@@ -305,8 +304,8 @@ namespace UnityEngine
     /// <summary>The host's side of the engine: one call runs one frame of the player loop.</summary>
     public static class PlayerLoop
     {
-        /// <summary>Advances Time (unscaled, as the game runs at time scale 1), advances animators, calls LateUpdate on enabled scripts in DefaultExecutionOrder order,
-        /// renders every enabled camera (Camera.onPreCull, then Camera.onPostRender), then carries out Destroy.</summary>
+        /// <summary>Advances Time (unscaled, as the game runs at time scale 1), advances animators, calls LateUpdate on
+        /// enabled scripts in DefaultExecutionOrder order, renders every enabled camera (Camera.onPreCull, then Camera.onPostRender), then carries out Destroy.</summary>
         public static void Frame(float unscaledDelta = 1 / 60f)
         {
             Time.unscaledTime += unscaledDelta;
