@@ -101,7 +101,7 @@ public static class Level
     public static void Whiplash(Transform greenArmFinal, Material hookMaterial)
     {
         Rig(greenArmFinal, "Arm", Stock("Whiplash"), Hand("upperarm|lowerarm|hand", "index.1 index.2 index.003", "middle.001 middle-002 middle-003",
-            "ring,001 ring.002 ring.003", "pinkie.001 pinkie.002 pinkie.003", "thumb.1 thumb.2"));
+            "ring.001 ring.002 ring.003", "pinkie.001 pinkie.002 pinkie.003", "thumb.1 thumb.2"));
         Rig(greenArmFinal, "Hook", hookMaterial, new[] { ("hook", (string)null, Vector3.zero), ("hook.001", "hook", new Vector3(0, 0, 0.1f)),
             ("hook.002", "hook.001", new Vector3(0, 0.02f, 0.1f)) });
     }

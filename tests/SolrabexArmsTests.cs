@@ -38,6 +38,19 @@ public class SolrabexArmsTests
     }
 
     [Fact]
+    public void WhiplashRingPartRidesTheRingBone()
+    {
+        // The Index3 joint becomes Ring1, so the fourth part (vertices 9-11) is a ring base.
+        using var world = new World(folder => World.Patch(Path.Combine(folder, "whiplash.mesh"),
+            bytes => Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(bytes).Replace("\u0006Index3", "\u0005Ring1"))));
+        var player = Level.Spawn().transform;
+        world.Frames();
+        var stock = World.Find<SkinnedMeshRenderer>(player, "Main Camera/Punch/Hook Arm/GreenArmFinal/Arm");
+        var arm = World.Find<SkinnedMeshRenderer>(stock.transform, "SOLRABEX Whiplash");
+        World.Near(stock.bones.Single(b => b.name == "ring.001").position, World.Skinned(arm, 9));
+    }
+
+    [Fact]
     public void PickupHookTakesThePlayersHookTexture()
     {
         using var world = new World();

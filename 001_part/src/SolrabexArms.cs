@@ -150,7 +150,7 @@ public sealed class SolrabexArms : BaseUnityPlugin
         };
         if (isRed) { result["Barrel1"]="barrel.1"; result["Barrel2"]="barrel.2"; }
         else { result["Index3"]="index.003"; result["Middle1"]="middle.001"; result["Middle2"]="middle-002"; result["Middle3"]="middle-003";
-            result["Ring1"]="ring,001"; result["Ring2"]="ring.002"; result["Ring3"]="ring.003"; result["Little3"]="pinkie.003"; }
+            result["Ring1"]="ring.001"; result["Ring2"]="ring.002"; result["Ring3"]="ring.003"; result["Little3"]="pinkie.003"; }
         return result;
     }
     private static Quaternion Frame(Vector3 wrist, Vector3 index, Vector3 little)
