@@ -15,6 +15,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
     {
         public SkinnedMeshRenderer Original;
         public SkinnedMeshRenderer[] Parts;
+        public Mesh[] Meshes;
     }
 
     private AssetBundle bundle;
@@ -132,7 +133,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         // A copy is iterated because destroyed targets are removed during the loop.
         foreach (var pair in fitted.ToArray())
         {
-            if (!pair.Key) fitted.Remove(pair.Key);
+            if (!pair.Key) { foreach (var mesh in pair.Value.Meshes) Destroy(mesh); fitted.Remove(pair.Key); }
             else foreach (var part in pair.Value.Parts) if (part) part.enabled = pair.Key.enabled;
         }
 
@@ -208,6 +209,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         var stockMaterial=target.sharedMaterials.FirstOrDefault(m=>m&&(m.HasProperty("_MainTex")||m.HasProperty("_BaseMap")));
         var parts=new List<SkinnedMeshRenderer>();
         var objects=new List<GameObject>();
+        var meshes=new List<Mesh>();
         try{
         foreach (var source in sourceMeshes)
         {
@@ -215,7 +217,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
             // A left fit takes every source mesh that is not one of the right-hand meshes.
             if (rightSource == left) continue;
             fittingStage = "read source mesh " + source.name;
-            var mesh = Instantiate(source.sharedMesh);
+            var mesh = Instantiate(source.sharedMesh); meshes.Add(mesh);
             var vertices = mesh.vertices;
             var normals = mesh.normals;
             var weights = mesh.boneWeights;
@@ -291,8 +293,8 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         // The original stays enabled but stops drawing, so LateUpdate can still mirror its enabled
         // flag onto the parts.
         target.forceRenderingOff = true;
-        return new Replacement { Original = target, Parts = parts.ToArray() };
+        return new Replacement { Original = target, Parts = parts.ToArray(), Meshes = meshes.ToArray() };
         }
-        catch{foreach(var o in objects)Destroy(o);throw;}
+        catch{foreach(var o in objects)Destroy(o);foreach(var m in meshes)Destroy(m);throw;}
     }
 }
