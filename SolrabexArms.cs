@@ -65,9 +65,9 @@ public sealed class SolrabexArms : BaseUnityPlugin
     {
         try
         {
-            string dir = System.IO.Path.GetDirectoryName(Info.Location);
-            red = Load(System.IO.Path.Combine(dir, "knuckleblaster.mesh"));
-            green = Load(System.IO.Path.Combine(dir, "whiplash.mesh"));
+            string dir = Path.GetDirectoryName(Info.Location);
+            red = Load(Path.Combine(dir, "knuckleblaster.mesh"));
+            green = Load(Path.Combine(dir, "whiplash.mesh"));
             if (red.Parts.Length == 0 || green.Parts.Length == 0) throw new InvalidDataException("Empty arm");
             // instance is set only after both files load, so BuildWorldArm throws when loading
             // failed.
@@ -98,7 +98,7 @@ public sealed class SolrabexArms : BaseUnityPlugin
         Material pickupArm = null;
         foreach (var r in renderers)
         {
-            if (!r || r.name != "Hook" | !r.gameObject.scene.IsValid()) continue;
+            if (!r || r.name != "Hook" || !r.gameObject.scene.IsValid()) continue;
             string path = PathOf(r.transform);
             if (!path.StartsWith("Player/", StringComparison.Ordinal) || !path.Contains("/Punch/Hook Arm/GreenArmFinal/")) continue;
             // The player's own textured hook material serves as the template for pickup hooks.
@@ -217,14 +217,14 @@ public sealed class SolrabexArms : BaseUnityPlugin
         foreach (var requiredBone in new[]{"UpperArm","LowerArm","Hand","Index1","Little1"}) if (!index.ContainsKey(requiredBone)) throw new InvalidOperationException("Missing stock " + requiredBone);
         // The inverse bindpose's translation is the bone's rest position in the target mesh's
         // space, so fitted vertices land in the same space as the reused bindposes.
-        Vector3 At(string name) => binds[index[name]].inverse.MultiplyPoint3x4(Vector3.zero);
-        Vector3 Ar(string name) => arm.Rest[name];
+        Vector3 StockRest(string name) => binds[index[name]].inverse.MultiplyPoint3x4(Vector3.zero);
+        Vector3 ArmRest(string name) => arm.Rest[name];
         // Maps the file's palm frame onto the stock palm frame, so rotation comes from bone
         // positions and not from bone orientations.
-        var scaleRotation = Frame(At("Hand"), At("Index1"), At("Little1")) * Quaternion.Inverse(Frame(Ar("Hand"), Ar("Index1"), Ar("Little1")));
+        var palmRotation = Frame(StockRest("Hand"), StockRest("Index1"), StockRest("Little1")) * Quaternion.Inverse(Frame(ArmRest("Hand"), ArmRest("Index1"), ArmRest("Little1")));
         // Palm scale is the wrist to knuckle-midpoint distance, stock over file. For example, 0.09
         // / 0.03 gives 3.
-        float scale = (((At("Index1") + At("Little1")) * .5f - At("Hand")).magnitude) / (((Ar("Index1") + Ar("Little1")) * .5f - Ar("Hand")).magnitude);
+        float scale = (((StockRest("Index1") + StockRest("Little1")) * .5f - StockRest("Hand")).magnitude) / (((ArmRest("Index1") + ArmRest("Little1")) * .5f - ArmRest("Hand")).magnitude);
         // The negated comparison also rejects NaN from a zero-over-zero division.
         if (!(scale > 0) || float.IsInfinity(scale)) throw new InvalidOperationException("Invalid palm scale");
         var vertices = new List<Vector3>(); var weights = new List<BoneWeight>();
@@ -240,17 +240,17 @@ public sealed class SolrabexArms : BaseUnityPlugin
             string child = local == "UpperArm" ? "LowerArm" : local == "LowerArm" ? "Hand"
                 : local.EndsWith("1") || local.EndsWith("2") ? local[..^1] + (char)(local[^1] + 1) : "";
             float localScale = scale;
-            var localRotation = scaleRotation;
+            var localRotation = palmRotation;
             if (index.ContainsKey(child) && arm.Rest.ContainsKey(child))
             {
-                var stockAxis = Ar(child) - Ar(local); var armAxis = At(child) - At(local);
-                if (stockAxis.sqrMagnitude > 1e-9f && armAxis.sqrMagnitude > 1e-9f)
+                var armAxis = ArmRest(child) - ArmRest(local); var stockAxis = StockRest(child) - StockRest(local);
+                if (armAxis.sqrMagnitude > 1e-9f && stockAxis.sqrMagnitude > 1e-9f)
                 {
                     // Turns the palm-rotated file segment onto the stock segment and scales by
                     // their length ratio. For example, a 0.02 stock segment over a 0.04 file
                     // segment gives 0.5.
-                    localRotation = Quaternion.FromToRotation(scaleRotation * stockAxis, armAxis) * scaleRotation;
-                    localScale = armAxis.magnitude / stockAxis.magnitude;
+                    localRotation = Quaternion.FromToRotation(palmRotation * armAxis, stockAxis) * palmRotation;
+                    localScale = stockAxis.magnitude / armAxis.magnitude;
                 }
             }
             int vertexStart = vertices.Count;
@@ -260,7 +260,7 @@ public sealed class SolrabexArms : BaseUnityPlugin
                 ? animated : index[local];
             foreach (var point in part.Vertices)
             {
-                vertices.Add(At(local) + localRotation * (point - Ar(local)) * localScale);
+                vertices.Add(StockRest(local) + localRotation * (point - ArmRest(local)) * localScale);
                 // A single full weight moves each vertex rigidly with one bone.
                 weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1f });
             }
