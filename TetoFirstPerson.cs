@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 [BepInPlugin("cydetro.firstperson", "CYDETRO First Person", "0.1.6")]
-public sealed partial class TetoFirstPerson : BaseUnityPlugin
+public sealed class TetoFirstPerson : BaseUnityPlugin
 {
     private sealed class Replacement
     {
@@ -35,8 +35,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         bundle = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location), "tetoarms"));
         if (!bundle) { Logger.LogError("Cannot load tetoarms bundle"); enabled = false; return; }
         // Single throws unless the bundle holds exactly one GameObject.
-        var g = bundle.LoadAllAssets<GameObject>().Single();
-        template = g;
+        template = bundle.LoadAllAssets<GameObject>().Single();
         // Joint positions are world positions of the template at load time; for duplicate names
         // the first one wins.
         sourceJoints=template.GetComponentsInChildren<Transform>(true).Where(t=>t && t.name.StartsWith("J_Bip_", StringComparison.Ordinal)).GroupBy(t=>t.name).ToDictionary(group=>group.Key,group=>group.First().position);
@@ -61,8 +60,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
             bool image=row[1].Length>0;
             if (image)
             {
-                Texture2D texture;
-                if(!images.TryGetValue(row[1],out texture))
+                if(!images.TryGetValue(row[1],out var texture))
                 {
                     texture=new Texture2D(2,2,TextureFormat.RGBA32,true);
                     string path=Path.Combine(folder,row[1]);
@@ -189,8 +187,7 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
         foreach(var entry in targetNames){int i=Array.FindIndex(bones,b=>b&&b.name==entry.Value);if(i>=0)index[entry.Key]=i;}
         Vector3 anchor(string part)
         {
-            Vector3 value;
-            if (!sourceJoints.TryGetValue(SourceName(left,part),out value))throw new InvalidOperationException("Missing source joint "+SourceName(left,part));
+            if (!sourceJoints.TryGetValue(SourceName(left,part),out var value))throw new InvalidOperationException("Missing source joint "+SourceName(left,part));
             return value;
         }
         // Inverting a bind pose and transforming the origin gives that bone's rest position in the
@@ -231,19 +228,19 @@ public sealed partial class TetoFirstPerson : BaseUnityPlugin
                 var b = sourceBones[i];
                 var prefix = SourceName(left, "");
                 // Bones that are not on this side's J_Bip chain are treated as UpperArm.
-                var source_part = b && b.name.StartsWith(prefix) ? b.name.Substring(prefix.Length) : "UpperArm";
+                var sourcePart = b && b.name.StartsWith(prefix) ? b.name.Substring(prefix.Length) : "UpperArm";
                 // Names with no target bone fall back: sleeve bones go to LowerArm, everything
                 // else to UpperArm.
-                if (!index.ContainsKey(source_part)) source_part = source_part.IndexOf("Sleeve", StringComparison.OrdinalIgnoreCase) >= 0 ? "LowerArm" : "UpperArm";
-                boneMap[i] = index[source_part]; anchors[i]=anchor(source_part);fittedAnchors[i]=fittedAnchor(source_part);rotations[i]=rotation;scales[i]=scale;
-                var child=source_part=="UpperArm"?"LowerArm":source_part=="LowerArm"?"Hand":null;
+                if (!index.ContainsKey(sourcePart)) sourcePart = sourcePart.IndexOf("Sleeve", StringComparison.OrdinalIgnoreCase) >= 0 ? "LowerArm" : "UpperArm";
+                boneMap[i] = index[sourcePart]; anchors[i]=anchor(sourcePart);fittedAnchors[i]=fittedAnchor(sourcePart);rotations[i]=rotation;scales[i]=scale;
+                var child=sourcePart=="UpperArm"?"LowerArm":sourcePart=="LowerArm"?"Hand":null;
                 // Finger joints 1 and 2 use the next joint as their child; joint 3 has none.
-                if(child==null&&source_part.Length>1&&(source_part.EndsWith("1")||source_part.EndsWith("2")))child=source_part.Substring(0,source_part.Length-1)+(source_part.EndsWith("1")?"2":"3");
+                if(child==null&&sourcePart.Length>1&&(sourcePart.EndsWith("1")||sourcePart.EndsWith("2")))child=sourcePart.Substring(0,sourcePart.Length-1)+(sourcePart.EndsWith("1")?"2":"3");
                 // On the right side, Thumb2 and Thumb3 both resolve to the "Tip" bone, so this
                 // test skips that pair.
-                if(child==null||!index.ContainsKey(child)||index[child]==index[source_part])continue;
-                var sourceBone=anchor(child)-anchor(source_part);
-                var fittedBone=fittedAnchor(child)-fittedAnchor(source_part);
+                if(child==null||!index.ContainsKey(child)||index[child]==index[sourcePart])continue;
+                var sourceBone=anchor(child)-anchor(sourcePart);
+                var fittedBone=fittedAnchor(child)-fittedAnchor(sourcePart);
                 // Refines the palm rotation so this bone's rotated direction lands on the fitted
                 // bone, and scales by the bone-length ratio. Without a usable child the palm
                 // rotation and scale stay.
