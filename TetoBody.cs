@@ -205,8 +205,8 @@ public sealed class TetoBody : BaseUnityPlugin
             RestoreWeapons(body);
             return true;
         });
-        foreach (Animator inactive in animatorModes.Keys.Where(animator => !animator).ToArray())
-            animatorModes.Remove(inactive);
+        foreach (Animator destroyed in animatorModes.Keys.Where(animator => !animator).ToArray())
+            animatorModes.Remove(destroyed);
         SyncBodies();
     }
 
@@ -338,12 +338,12 @@ public sealed class TetoBody : BaseUnityPlugin
     {
         if (!body.Stock || !body.Stock.enabled || body.Mannequin || body.Weapons.Length == 0) return;
         Joint[] joints = body.Joints;
-        // 22, 27 and 30 are the right hand, the right first index joint and the right first thumb
-        // joint (right side starts at 19; +3, +8, +11).
-        Vector3 hand = WeaponHandAnchor(joints[22].Target.position, joints[27].Target.position,
-            joints[30].Target.position);
-        Vector3 original = WeaponHandAnchor(joints[22].Source.position, joints[27].Source.position,
-            joints[30].Source.position);
+        // RightUpperArm + 2, + 7 and + 10 are the right hand, the right first index joint and the
+        // right first thumb joint.
+        Vector3 hand = WeaponHandAnchor(joints[RightUpperArm + 2].Target.position,
+            joints[RightUpperArm + 7].Target.position, joints[RightUpperArm + 10].Target.position);
+        Vector3 original = WeaponHandAnchor(joints[RightUpperArm + 2].Source.position,
+            joints[RightUpperArm + 7].Source.position, joints[RightUpperArm + 10].Source.position);
         foreach (WeaponVisual visual in body.Weapons)
         {
             if (!visual.Root || !visual.Root.gameObject.activeInHierarchy) continue;
@@ -377,7 +377,7 @@ public sealed class TetoBody : BaseUnityPlugin
 
     private static bool ArmsInBindPose(Body body)
     {
-        bool LowerDown(int upper)
+        bool ArmLevel(int upper)
         {
             Transform shoulder = body.Joints[upper].Source;
             Transform elbow = body.Joints[upper + 1].Source;
@@ -387,7 +387,7 @@ public sealed class TetoBody : BaseUnityPlugin
             // the basis up axis (|cos| < 0.25). Both arms must pass.
             return Mathf.Abs(Vector3.Dot(down.normalized, localUp)) < 0.25f;
         }
-        return LowerDown(LeftUpperArm) && LowerDown(RightUpperArm);
+        return ArmLevel(LeftUpperArm) && ArmLevel(RightUpperArm);
     }
 
     private static void PoseArm(Body body, Body source, int index, bool reach)
@@ -494,7 +494,7 @@ public sealed class TetoBody : BaseUnityPlugin
         HookArm hook = MonoSingleton<HookArm>.Instance;
         // Hook wins over the heavy fist: 2 is hook, 1 heavy, 0 anything else. SyncBodies makes the
         // left arm reach only for 2.
-        if ((bool)hook && hook.equipped && hook.state != HookState.Inactive) return 2;
+        if (hook && hook.equipped && hook.state != HookState.Inactive) return 2;
         FistControl controller = MonoSingleton<FistControl>.Instance;
         GameObject arm = controller ? controller.currentArmObject : null;
         Punch punch = arm ? arm.GetComponent<Punch>() : null;
@@ -649,20 +649,20 @@ public sealed class TetoBody : BaseUnityPlugin
             // model's rest orientation into the stock's.
             Quaternion stockBasis = LookRotation(Point("thigh.R") - Point("thigh.L"),
                 Point("spine.006") - Point("spine"));
-            Quaternion cliffBasis = LookRotation(Local("R_UpperLeg") - Local("L_UpperLeg"),
+            Quaternion modelBasis = LookRotation(Local("R_UpperLeg") - Local("L_UpperLeg"),
                 Local("C_Head") - Local("C_Hips"));
-            Quaternion correction = stockBasis * Quaternion.Inverse(cliffBasis);
+            Quaternion correction = stockBasis * Quaternion.Inverse(modelBasis);
             Vector3 stockFloor = (Point("foot.L") + Point("foot.R")) * 0.5f;
-            Vector3 cliffFloor = (Local("L_Foot") + Local("R_Foot")) * 0.5f;
+            Vector3 modelFloor = (Local("L_Foot") + Local("R_Foot")) * 0.5f;
             // Ratio of head-to-feet heights. Example: stock 1.8 and model 1.5 give scale 1.2.
             float scale = Vector3.Distance(Point("spine.006"), stockFloor)
-                / Vector3.Distance(Local("C_Head"), cliffFloor);
+                / Vector3.Distance(Local("C_Head"), modelFloor);
             if (scale <= 0f || float.IsNaN(scale) || float.IsInfinity(scale))
                 throw new System.InvalidOperationException("Invalid body scale");
             model.localRotation = correction;
             model.localScale = Vector3.one * scale;
             // Puts the scaled, rotated model's foot midpoint on the stock's.
-            model.localPosition = stockFloor - correction * (cliffFloor * scale);
+            model.localPosition = stockFloor - correction * (modelFloor * scale);
 
             List<(string Source, string Target)> pairs = new List<(string, string)>
             {
@@ -749,7 +749,7 @@ public sealed class TetoBody : BaseUnityPlugin
     /// </summary>
     internal static Quaternion LookRotation(Vector3 right, Vector3 up)
     {
-        Vector3 left = Vector3.Cross(right, up).normalized;
-        return Quaternion.LookRotation(left, up.normalized);
+        Vector3 forward = Vector3.Cross(right, up).normalized;
+        return Quaternion.LookRotation(forward, up.normalized);
     }
 }
