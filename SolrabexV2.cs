@@ -208,13 +208,13 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             // A destroyed stock renderer or fitted body drops the entry and gives back what it
             // claimed.
             if (!pair.Key || !pair.Value.Body) { Release(pair.Value); fitted.Remove(pair.Key); continue; }
-            Fitted model=pair.Value;
-            model.Body.enabled=pair.Key.enabled;
-            if (pair.Key.gameObject.activeInHierarchy) DrivePose(model);
+            Fitted f=pair.Value;
+            f.Body.enabled=pair.Key.enabled;
+            if (pair.Key.gameObject.activeInHierarchy) DrivePose(f);
             // Any frame without simulation (zero delta, hidden or inactive) clears HairRunning, so
             // the next run snaps the hair instead of swinging it from stale positions.
-            if (dt>0 && model.Head && model.Body.enabled && pair.Key.gameObject.activeInHierarchy) { AnimateHair(model,dt); SamplePose(model); }
-            else model.HairRunning=false;
+            if (dt>0 && f.Head && f.Body.enabled && pair.Key.gameObject.activeInHierarchy) { AnimateHair(f,dt); SamplePose(f); }
+            else f.HairRunning=false;
         }
         // Runs on unscaled time twice a second, so fitting continues while the game is paused.
         if (Time.unscaledTime<next) return;
@@ -263,7 +263,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
                 bool cached=fittedMeshes.ContainsKey(key);
                 Stopwatch timer=Stopwatch.StartNew();
                 fitted.Add(renderer,Attach(renderer,model,rematch,key,false));
-                Logger.LogInfo($"SOLRABEX V2 FIT {encounter} {renderer.transform.parent.name} "+$"cached={cached} {timer.Elapsed.TotalMilliseconds:F1}ms");
+                Logger.LogInfo($"SOLRABEX V2 FIT {encounter} {renderer.transform.parent.name} cached={cached} {timer.Elapsed.TotalMilliseconds:F1}ms");
             }
             catch (Exception error)
             {
@@ -334,7 +334,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             {
                 JointDriver parent=f.Drivers[driver.Parent];
                 Vector3 parentPosition=(toRoot*parent.Source.localToWorldMatrix).GetColumn(3);
-                Vector3 offset=position-(Vector3)parentPosition;
+                Vector3 offset=position-parentPosition;
                 float restLength=(driver.RestPosition-parent.RestPosition).magnitude;
                 // Spine joints may stretch at most 4% past their rest gap: a 0.2 rest gap allows
                 // an offset of at most 0.208.
@@ -347,11 +347,11 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             if (((Vector3)m.GetColumn(2)).sqrMagnitude>1e-10f && ((Vector3)m.GetColumn(1)).sqrMagnitude>1e-10f)
                 driver.Output.localRotation=RotationWithoutScale(m,Vector3.one)*driver.InverseRestRotation;
         }
-        Transform h=f.HeadDriver.Output,chest=f.ChestDriver.Output;
+        Transform head=f.HeadDriver.Output,chest=f.ChestDriver.Output;
         // The head is placed rigidly off the chest, and its turn is capped at 52 degrees from the
         // chest whatever the stock head does.
-        h.localPosition=chest.localPosition+chest.localRotation*f.ChestToHead;
-        h.localRotation=Quaternion.RotateTowards(chest.localRotation,h.localRotation,52);
+        head.localPosition=chest.localPosition+chest.localRotation*f.ChestToHead;
+        head.localRotation=Quaternion.RotateTowards(chest.localRotation,head.localRotation,52);
         // Once positions are final, each limb joint is turned so its rest bone vector points at
         // its child's current output.
         foreach (JointDriver driver in f.Drivers)
@@ -425,15 +425,15 @@ public sealed class SolrabexV2 : BaseUnityPlugin
         DrivePose(f);
     }
 
-    private static void AnimateHair(Fitted model,float dt)
+    private static void AnimateHair(Fitted f,float dt)
     {
-        Transform head=model.Head;
-        float scale=Mathf.Max(0.1f,model.WorldScale);
-        bool atRest=!model.HairRunning;
+        Transform head=f.Head;
+        float scale=Mathf.Max(0.1f,f.WorldScale);
+        bool atRest=!f.HairRunning;
         // Convert between the unchanged bind frames instead of assuming zero roll.
-        Transform root=model.RigRoot;
-        Quaternion headFrame=Quaternion.FromToRotation(root.TransformDirection(model.RestUp),Vector3.up);
-        foreach (Spring[] chain in model.HairChains)
+        Transform root=f.RigRoot;
+        Quaternion headFrame=Quaternion.FromToRotation(root.TransformDirection(f.RestUp),Vector3.up);
+        foreach (Spring[] chain in f.HairChains)
         {
             for (int i = 0; i < chain.Length; ++i)
             {
@@ -459,23 +459,23 @@ public sealed class SolrabexV2 : BaseUnityPlugin
         }
         if (atRest)
         {
-            foreach (Spring node in model.Hair)
+            foreach (Spring node in f.Hair)
             {
                 node.WorldPosition=node.WorldTarget=node.Goal;
                 node.Velocity=Vector3.zero;
                 node.Bone.localPosition=head.InverseTransformPoint(node.Goal);
                 node.Bone.localRotation=Quaternion.identity;
             }
-            model.HairRunning=true;
+            f.HairRunning=true;
             return;
         }
         // Substeps run at about 120 Hz, capped at 4: dt 0.016 gives 2 steps of 0.008, and the
         // 0.025 cap gives 3.
         int steps=Mathf.Clamp(Mathf.CeilToInt(dt*120f),1,4);
         float step=dt/steps;
-        Vector3 shoulderA=model.Drivers[0].Output.position,shoulderB=model.ChestDriver.Output.position;
+        Vector3 shoulderA=f.Drivers[0].Output.position,shoulderB=f.ChestDriver.Output.position;
         float maxDistance=0.14f*scale;
-        foreach (Spring[] chain in model.HairChains)
+        foreach (Spring[] chain in f.HairChains)
         {
             for (int iteration=1; iteration<=steps; ++iteration)
             {
@@ -542,8 +542,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
     private Material Lit(Surface surface,Material stock)
     {
         var key=(surface,stock);
-        Material cached;
-        if (materials.TryGetValue(key,out cached)) return cached;
+        if (materials.TryGetValue(key,out var cached)) return cached;
         // Copies the stock ULTRAKILL/Master material when present, otherwise falls back to
         // Standard.
         bool copyStock=stock && stock.shader && stock.shader.name=="ULTRAKILL/Master";
@@ -666,8 +665,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
         // Stock body frame: X runs across the upper arms, up runs from feet to hips made
         // perpendicular to X, and forward is their cross product.
         Vector3 across=Bind("upper_arm.R")-Bind("upper_arm.L");
-        Vector3 rise=(hips-feet);
-        rise=Vector3.ProjectOnPlane(rise,across).normalized;
+        Vector3 rise=Vector3.ProjectOnPlane(hips-feet,across).normalized;
         Vector3 forward=Vector3.Cross(across,rise).normalized;
         Quaternion alignment=Quaternion.LookRotation(forward,rise);
         float bodyScale=((hips-feet).magnitude)/((srcHips-srcFeet).magnitude);
@@ -677,7 +675,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
         {
             return bind[index[name]].inverse.MultiplyPoint3x4(Vector3.zero);
         }
-        Vector3 M(Vector3 p)
+        Vector3 MapBody(Vector3 p)
         {
             Vector3 offset=p-srcHips;
             // Widen ramps from 0 at height 1.12 to 1 at 1.31 and back to 0 at 1.37 in source
@@ -686,8 +684,8 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             offset.x*=1+.35f*widen;
             return hips+alignment*offset*bodyScale;
         }
-        Fitted fitted=new Fitted{RestUp=alignment*Vector3.up,HeadBindPivot=M(source["spine.006"])};
-        fitted.ChestToHead=M(source["spine.006"])-Bind("spine.003");
+        Fitted fitted=new Fitted{RestUp=alignment*Vector3.up,HeadBindPivot=MapBody(source["spine.006"])};
+        fitted.ChestToHead=MapBody(source["spine.006"])-Bind("spine.003");
         int[] maps=new int[model.Joints.Length];
         Vector3[] positions=new Vector3[maps.Length],axis=new Vector3[maps.Length];
         Quaternion[] rotations=new Quaternion[maps.Length];
@@ -777,13 +775,13 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             stretch[i]=1;
             if (name.StartsWith("Hair",StringComparison.Ordinal))
             {
-                Vector3 point=M(model.Rest[i]);
+                Vector3 point=MapBody(model.Rest[i]);
                 Transform transform=new GameObject(name).transform;
                 transform.SetParent(fitted.Head,false);
                 transform.localPosition=point-fitted.HeadBindPivot;
                 // Gain is the last character of the joint name read as a digit over 4: a name
                 // ending in 2 gives 0.5, one ending in 4 gives 1.
-                fitted.Hair.Add(new Spring{Bone=transform,Rest=transform.localPosition,Gain=(name[name.Length-1]-48)/4f});
+                fitted.Hair.Add(new Spring{Bone=transform,Rest=transform.localPosition,Gain=(name[name.Length-1]-'0')/4f});
                 maps[i]=bones.Count;
                 bones.Add(transform);
                 // Hair bones get translation-only binds at their fitted point and indices after
@@ -797,13 +795,13 @@ public sealed class SolrabexV2 : BaseUnityPlugin
             {
                 // Wing joints ride rigidly on the stock chest.
                 maps[i]=index["spine.003"];
-                positions[i]=M(model.Rest[i]);
+                positions[i]=MapBody(model.Rest[i]);
                 rotations[i]=alignment;
                 continue;
             }
             string skinned=Existing(name,index);
             maps[i]=index[skinned];
-            positions[i]=M(model.Rest[i]);
+            positions[i]=MapBody(model.Rest[i]);
             rotations[i]=alignment;
             if (name.StartsWith("spine",StringComparison.Ordinal) || name.StartsWith("shoulder")) continue;
             if (name.StartsWith("f_") || name.StartsWith("thumb."))
@@ -831,7 +829,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
                 {
                     // The upper-arm origin is pulled 58% of the way from the stock bind toward the
                     // mapped source joint, and its aim is recomputed from there.
-                    positions[i]=Vector3.Lerp(positions[i],M(model.Rest[i]),.58f);
+                    positions[i]=Vector3.Lerp(positions[i],MapBody(model.Rest[i]),.58f);
                     currentVector=Bind(childName)-positions[i];
                 }
             }
@@ -872,7 +870,7 @@ public sealed class SolrabexV2 : BaseUnityPlugin
                     // Torso, hair and wing vertices use the whole-body map. Limb vertices are
                     // placed around their own joint so they follow the stock bone's direction.
                     Vector3 p=joint.StartsWith("spine") || joint.StartsWith("shoulder") || joint.StartsWith("Hair") || joint.StartsWith("Wing") ?
-                        M(v.Position) :
+                        MapBody(v.Position) :
                         positions[restJoint]+rotations[restJoint]*stretchedRel*bodyScale;
                     position+=amount*p;
                     normal+=amount*(rotations[restJoint]*v.Normal);
